@@ -19,6 +19,9 @@ namespace WiFiStub {
         public static string Get(string key, string dflt) =>
             Lines().LastOrDefault(w => w.Length > 1 && w[0] == key)?[1] ?? dflt;
 
+        // Another app's Mobile Hotspot, which holds the only radio.
+        public static bool Hotspot => Get("hotspot", "off") == "on";
+
         // Every "key ..." line becomes "key value", through a temporary file so readers never see half of it.
         public static void Set(string key, string value) {
             File.WriteAllLines(Name + ".tmp", File.ReadAllLines(Name).Select(l => Words(l).FirstOrDefault() == key ? key + " " + value : l));

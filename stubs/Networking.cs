@@ -20,7 +20,7 @@ namespace Windows.Networking.NetworkOperators {
         public static NetworkOperatorTetheringManager CreateFromConnectionProfile(ConnectionProfile profile) => new NetworkOperatorTetheringManager();
 
         public TetheringOperationalState TetheringOperationalState =>
-            Air.Get("hotspot", "off") == "on" ? TetheringOperationalState.On : TetheringOperationalState.Off;
+            Air.Hotspot ? TetheringOperationalState.On : TetheringOperationalState.Off;
 
         public Task StopTetheringAsync() { Air.Set("hotspot", "off"); return Task.CompletedTask; }
     }

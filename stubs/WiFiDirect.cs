@@ -44,7 +44,7 @@ namespace Windows.Devices.WiFiDirect {
     }
 
     public sealed class WiFiDirectAdvertisementPublisher {
-        readonly HashSet<string> joined = new HashSet<string>(); // phones that have joined and not left since
+        readonly HashSet<string> joined = new HashSet<string>(); // ids of phones that joined and have not left since
         Timer watch;
         public WiFiDirectAdvertisement Advertisement { get; } = new WiFiDirectAdvertisement();
         public WiFiDirectAdvertisementPublisherStatus Status { get; private set; }
@@ -55,12 +55,16 @@ namespace Windows.Devices.WiFiDirect {
             StatusChanged?.Invoke(this, new WiFiDirectAdvertisementPublisherStatusChangedEventArgs { Status = s, Error = e });
         }
 
+        // A hotspot on aborts the publisher.
+        bool Blocked() {
+            if (!Air.Hotspot) return false;
+            watch?.Dispose();
+            Become(WiFiDirectAdvertisementPublisherStatus.Aborted, WiFiDirectError.ResourceInUse);
+            return true;
+        }
+
         public void Start() {
-            lock (joined) {
-                // Another app's hotspot holds the only radio.
-                if (Air.Get("hotspot", "off") == "on") { Become(WiFiDirectAdvertisementPublisherStatus.Aborted, WiFiDirectError.ResourceInUse); return; }
-                Become(WiFiDirectAdvertisementPublisherStatus.Started);
-            }
+            lock (joined) { if (Blocked()) return; Become(WiFiDirectAdvertisementPublisherStatus.Started); }
             watch = new Timer(_ => Watch(), null, 0, 200);
         }
 
@@ -70,17 +74,12 @@ namespace Windows.Devices.WiFiDirect {
 
         void Watch() {
             lock (joined) {
-                if (Status != WiFiDirectAdvertisementPublisherStatus.Started) return;
-                if (Air.Get("hotspot", "off") == "on") { watch.Dispose(); Become(WiFiDirectAdvertisementPublisherStatus.Aborted, WiFiDirectError.ResourceInUse); return; }
+                if (Status != WiFiDirectAdvertisementPublisherStatus.Started || Blocked()) return;
                 var legacy = Advertisement.LegacySettings;
                 var here = Air.Lines().Where(w => w.Length == 4 && w[0] == "phone" && legacy.IsEnabled
-                    && w[2] == legacy.Ssid && w[3] == legacy.Passphrase?.Password).Select(w => w[1]).ToList();
-                foreach (var mac in joined.Except(here).ToList()) {
-                    joined.Remove(mac);
-                    WiFiDirectDevice.Leave("WiFiDirect#" + mac);
-                }
-                foreach (var mac in here.Where(joined.Add))
-                    WiFiDirectConnectionListener.Raise("WiFiDirect#" + mac);
+                    && w[2] == legacy.Ssid && w[3] == legacy.Passphrase?.Password).Select(w => "WiFiDirect#" + w[1]).ToList();
+                foreach (var id in joined.Except(here).ToList()) { joined.Remove(id); WiFiDirectDevice.Leave(id); }
+                foreach (var id in here.Where(joined.Add)) WiFiDirectConnectionListener.Raise(id);
             }
         }
     }
