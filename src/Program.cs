@@ -223,9 +223,12 @@ static class Program {
             if (dev == null) return;
             lock (Devices) Devices.Add(dev);
             dev.ConnectionStatusChanged += delegate(WiFiDirectDevice d, object o) {
-                // Devices that drop out are removed here. A device already removed by KICK is
-                // simply not found.
-                if (d.ConnectionStatus != WiFiDirectConnectionStatus.Connected) lock (Devices) Devices.Remove(d);
+                // Devices that drop out are removed and disposed here. A device already removed
+                // by KICK is simply not found, and KICK disposes it.
+                if (d.ConnectionStatus != WiFiDirectConnectionStatus.Connected) {
+                    bool had; lock (Devices) had = Devices.Remove(d);
+                    if (had) { try { d.Dispose(); } catch { } }
+                }
             };
             // deliberately no Connect(): the device connecting is enough for the hardware handshake
         } catch (Exception ex) { Say("ERROR " + ex.Message.Replace("\r"," ").Replace("\n"," ")); }
