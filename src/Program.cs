@@ -24,7 +24,7 @@ static class Program {
     static readonly System.Text.RegularExpressions.Regex MacRe =
         new System.Text.RegularExpressions.Regex(@"([0-9a-fA-F]{2}[:-]){5}[0-9a-fA-F]{2}");
     static WiFiDirectConnectionListener listener;
-    static WiFiDirectError aborted = WiFiDirectError.Success;
+    static WiFiDirectError abortError = WiFiDirectError.Success;
 
     static string MacOf(WiFiDirectDevice d) {
         try {
@@ -152,7 +152,7 @@ static class Program {
                 listener.ConnectionRequested += OnRequest;
             }
             // The error is kept so the loop can tell a radio loss from other aborts.
-            if (e.Status == WiFiDirectAdvertisementPublisherStatus.Aborted) aborted = e.Error;
+            if (e.Status == WiFiDirectAdvertisementPublisherStatus.Aborted) abortError = e.Error;
             Say("STATUS " + e.Status + (e.Status == WiFiDirectAdvertisementPublisherStatus.Aborted ? " " + e.Error : ""));
         };
         var ad = pub.Advertisement;
@@ -185,7 +185,7 @@ static class Program {
         // Each pass waits up to 1s, which gives USERS/DEVICES their one-second rhythm.
         while (!stdinGone.WaitOne(1000)) {
             if (pub.Status == WiFiDirectAdvertisementPublisherStatus.Aborted) {
-                if (aborted == WiFiDirectError.RadioNotAvailable || await WiFi() == 0) {
+                if (abortError == WiFiDirectError.RadioNotAvailable || await WiFi() == 0) {
                     Say("WIFI_OFF");
                 }
                 // The publisher is not restarted here. Exit code 6 means the same as an unhandled
