@@ -58,7 +58,7 @@ static class Program {
                     var gb = new byte[16]; Marshal.Copy(p, gb, 0, 16);
                     Guid g = new Guid(gb);
                     int size; IntPtr data;
-                    // opcode 4 = wlan_intf_opcode_radio_state -> WLAN_INTERFACE_STATE
+                    // opcode 4 = wlan_intf_opcode_radio_state -> WLAN_RADIO_STATE
                     if (WlanQueryInterface(h, ref g, 4, IntPtr.Zero, out size, out data, IntPtr.Zero) != 0) return 1;
                     try {
                         int phys = Marshal.ReadInt32(data);
